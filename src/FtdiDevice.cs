@@ -196,7 +196,7 @@ namespace Ftdi
             {
                 throw new FtdiException("FT_Close() failed");
             }
-
+            isOpen = false;
         }
 
         private void PurgeBuffer(PURGE mask)
