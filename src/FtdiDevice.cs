@@ -88,33 +88,33 @@ namespace Ftdi
 
         [DllImport("FTD2XX.dll")]
         private static extern STATUS FT_Open(int deviceNumber,
-           out uint ftHandle);
+           out IntPtr ftHandle);
         [DllImport("FTD2XX.dll")]
         private static extern STATUS FT_OpenEx(string pvArg1, FLAGS dwFlags,
-            out uint ftHandle);
+            out IntPtr ftHandle);
         [DllImport("FTD2XX.dll")]
-        private static extern STATUS FT_GetDeviceInfo(uint ftHandle, 
+        private static extern STATUS FT_GetDeviceInfo(IntPtr ftHandle, 
             out FT_DEVICE pftType, out uint lpdwID, 
             byte[] pcSerialNumber, byte[] pcDescription, 
             IntPtr pvDummy);
         [DllImport("FTD2XX.dll")]
-        private static extern STATUS FT_Close(uint ftHandle);
+        private static extern STATUS FT_Close(IntPtr ftHandle);
         [DllImport("FTD2XX.dll")]
-        private static extern STATUS FT_Write(uint ftHandle, 
+        private static extern STATUS FT_Write(IntPtr ftHandle, 
             byte[] lpBuffer, int dwBytesToWriteout, out int lpdwBytesWritten);
         [DllImport("FTD2XX.dll")]
-        private static extern STATUS FT_Read(uint ftHandle,
+        private static extern STATUS FT_Read(IntPtr ftHandle,
             byte[] lpBuffer, int nBufferSize, out int lpBytesReturned);
         [DllImport("FTD2XX.dll")]
-        private static extern STATUS FT_GetQueueStatus(uint ftHandle, out int lpdwAmountInRxQueue);
+        private static extern STATUS FT_GetQueueStatus(IntPtr ftHandle, out int lpdwAmountInRxQueue);
         [DllImport("FTD2XX.dll")]
-        private static extern STATUS FT_SetUSBParameters(uint ftHandle, uint ulInTransferSize, int ulOutTransferSize);
+        private static extern STATUS FT_SetUSBParameters(IntPtr ftHandle, uint ulInTransferSize, int ulOutTransferSize);
         [DllImport("FTD2XX.dll")]
-        private static extern STATUS FT_ResetDevice(uint ftHandle);
+        private static extern STATUS FT_ResetDevice(IntPtr ftHandle);
         [DllImport("FTD2XX.dll")]
-        private static extern STATUS FT_Purge(uint ftHandle, PURGE Mask);
+        private static extern STATUS FT_Purge(IntPtr ftHandle, PURGE Mask);
         [DllImport("FTD2XX.dll")]
-        private static extern STATUS FT_SetEventNotification(uint ftHandle, EVENT mask, IntPtr Param);
+        private static extern STATUS FT_SetEventNotification(IntPtr ftHandle, EVENT mask, IntPtr Param);
 
         /// <summary>
         /// Starts unsignalled. The driver sets it on received data, and it resets itself after
@@ -122,7 +122,12 @@ namespace Ftdi
         /// </summary>
         private AutoResetEvent rxEvent = new AutoResetEvent(false);
         private Thread readVlakno;
-        private uint ftHandle;
+        /// <summary>
+        /// Held by Read and by the reader thread while they read, so the reader takes none of the
+        /// bytes that Read waits for.
+        /// </summary>
+        private readonly object readLock = new object();
+        private IntPtr ftHandle;
         private bool isOpen;
 
         #region Properties
@@ -188,8 +193,12 @@ namespace Ftdi
 
         public void Close()
         {
-            // Stops the reader before the handle is closed, so it no longer uses that handle.
-            readVlakno.Abort();
+            // Stops the reader before the handle is closed, so it no longer uses that handle. There
+            // is none when Init failed in Open.
+            if (readVlakno != null)
+            {
+                readVlakno.Abort();
+            }
             STATUS statusClose = FT_Close(ftHandle);
             
             if (statusClose != STATUS.OK)
@@ -235,7 +244,11 @@ namespace Ftdi
             // The buffer is exactly the requested size. A read returning fewer bytes throws
             // instead of returning a partial array.
             byte[] bytes = new byte[bytesToRead];
-            STATUS status = FT_Read(ftHandle, bytes, bytesToRead, out bytesReaded);
+            STATUS status;
+            lock (readLock)
+            {
+                status = FT_Read(ftHandle, bytes, bytesToRead, out bytesReaded);
+            }
 
             if (status != STATUS.OK || bytesReaded != bytesToRead)
             {
@@ -285,7 +298,8 @@ namespace Ftdi
         public void ReadVlaknoFunkce()
         {
             // Loops until the thread is aborted. Any other exception, including FtdiException from
-            // a failed read or one thrown by a handler, escapes and ends the thread.
+            // a failed read or one thrown by a handler, ends the thread alone: were it to escape the
+            // thread, it would end the process.
             try
             {
                 while (true)
@@ -306,9 +320,14 @@ namespace Ftdi
                     }
 
                     // Reads exactly what is queued. For example, 5 bytes queued gives a 5-byte
-                    // array.
-                    byte[] vstup = new byte[queueCount];
-                    status = FT_Read(ftHandle, vstup, queueCount, out bytesReaded);
+                    // array. The count is taken again under readLock, as Read may have taken bytes.
+                    byte[] vstup;
+                    lock (readLock)
+                    {
+                        queueCount = GetQueueStatus();
+                        vstup = new byte[queueCount];
+                        status = FT_Read(ftHandle, vstup, queueCount, out bytesReaded);
+                    }
 
                     if (status != STATUS.OK || bytesReaded != queueCount)
                     {
@@ -325,6 +344,8 @@ namespace Ftdi
             }
             catch(ThreadAbortException)
             {}
+            catch(Exception)
+            {}
         }
 
         private void CreateReadingVlakno()
@@ -332,6 +353,8 @@ namespace Ftdi
             if (isOpen)
             {
                 readVlakno = new Thread(ReadVlaknoFunkce);
+                // Does not keep the process alive when it ends without Close.
+                readVlakno.IsBackground = true;
 
                 // Registers the event handle before the thread starts, so no arrival is missed
                 // between start and registration.

@@ -28,7 +28,7 @@ extern void *mono_runtime_invoke(void *method, void *obj, void **params, void **
 
 struct device
 {
-    unsigned int handle; /* 0 while the device is closed */
+    void *handle; /* NULL while the device is closed */
     char serial[64];
     unsigned char *rx;
     int rx_count;
@@ -37,14 +37,13 @@ struct device
 };
 
 static struct device devices[MAX_DEVICES];
-static unsigned int last_handle;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t changed = PTHREAD_COND_INITIALIZER;
 
 /* The open device of a handle, or NULL; called with lock held */
-static struct device *find(unsigned int handle)
+static struct device *find(void *handle)
 {
-    for (int i = 0; handle != 0 && i < MAX_DEVICES; i++)
+    for (int i = 0; handle != NULL && i < MAX_DEVICES; i++)
     {
         if (devices[i].handle == handle)
         {
@@ -55,7 +54,7 @@ static struct device *find(unsigned int handle)
 }
 
 /* Takes lock and returns the open device of a handle; returns NULL without the lock */
-static struct device *acquire(unsigned int handle)
+static struct device *acquire(void *handle)
 {
     pthread_mutex_lock(&lock);
     struct device *d = find(handle);
@@ -67,7 +66,7 @@ static struct device *acquire(unsigned int handle)
 }
 
 /* Opens the listed device named by its serial number or, where serial is NULL, by its index */
-static unsigned int open_device(const char *serial, int index, unsigned int *handle)
+static unsigned int open_device(const char *serial, int index, void **handle)
 {
     const char *list = getenv("FTD2XX_DEVICES");
     char name[sizeof devices[0].serial];
@@ -93,12 +92,12 @@ static unsigned int open_device(const char *serial, int index, unsigned int *han
     struct device *slot = NULL;
     for (int i = 0; i < MAX_DEVICES; i++)
     {
-        if (devices[i].handle != 0 && strcmp(devices[i].serial, name) == 0)
+        if (devices[i].handle != NULL && strcmp(devices[i].serial, name) == 0)
         {
             pthread_mutex_unlock(&lock);
             return FT_DEVICE_NOT_OPENED;
         }
-        if (devices[i].handle == 0 && slot == NULL)
+        if (devices[i].handle == NULL && slot == NULL)
         {
             slot = &devices[i];
         }
@@ -111,36 +110,38 @@ static unsigned int open_device(const char *serial, int index, unsigned int *han
     strcpy(slot->serial, name);
     slot->rx_count = 0;
     slot->rx_event = NULL;
-    slot->handle = *handle = ++last_handle;
+    /* A handle is an address, as the driver's are: in a 64-bit process it takes all 64 bits */
+    slot->handle = *handle = malloc(1);
     pthread_mutex_unlock(&lock);
     return FT_OK;
 }
 
-unsigned int FT_Open(int deviceNumber, unsigned int *ftHandle)
+unsigned int FT_Open(int deviceNumber, void **ftHandle)
 {
     return open_device(NULL, deviceNumber, ftHandle);
 }
 
-unsigned int FT_OpenEx(const char *pvArg1, unsigned int dwFlags, unsigned int *ftHandle)
+unsigned int FT_OpenEx(const char *pvArg1, unsigned int dwFlags, void **ftHandle)
 {
     return dwFlags == FT_OPEN_BY_SERIAL_NUMBER ? open_device(pvArg1, 0, ftHandle) : FT_DEVICE_NOT_FOUND;
 }
 
-unsigned int FT_Close(unsigned int ftHandle)
+unsigned int FT_Close(void *ftHandle)
 {
     struct device *d = acquire(ftHandle);
     if (d == NULL)
     {
         return FT_INVALID_HANDLE;
     }
-    d->handle = 0;
+    free(d->handle);
+    d->handle = NULL;
     /* Wakes the reads that wait on this device, and they fail */
     pthread_cond_broadcast(&changed);
     pthread_mutex_unlock(&lock);
     return FT_OK;
 }
 
-unsigned int FT_Write(unsigned int ftHandle, const unsigned char *lpBuffer, int dwBytesToWrite, int *lpdwBytesWritten)
+unsigned int FT_Write(void *ftHandle, const unsigned char *lpBuffer, int dwBytesToWrite, int *lpdwBytesWritten)
 {
     struct device *d = acquire(ftHandle);
     if (d == NULL)
@@ -170,7 +171,7 @@ unsigned int FT_Write(unsigned int ftHandle, const unsigned char *lpBuffer, int 
 }
 
 /* Has no read timeout: waits until nBufferSize bytes are queued, or the device is closed */
-unsigned int FT_Read(unsigned int ftHandle, unsigned char *lpBuffer, int nBufferSize, int *lpBytesReturned)
+unsigned int FT_Read(void *ftHandle, unsigned char *lpBuffer, int nBufferSize, int *lpBytesReturned)
 {
     struct device *d;
     *lpBytesReturned = 0;
@@ -192,7 +193,7 @@ unsigned int FT_Read(unsigned int ftHandle, unsigned char *lpBuffer, int nBuffer
     return FT_OK;
 }
 
-unsigned int FT_GetQueueStatus(unsigned int ftHandle, int *lpdwAmountInRxQueue)
+unsigned int FT_GetQueueStatus(void *ftHandle, int *lpdwAmountInRxQueue)
 {
     struct device *d = acquire(ftHandle);
     if (d == NULL)
@@ -204,7 +205,7 @@ unsigned int FT_GetQueueStatus(unsigned int ftHandle, int *lpdwAmountInRxQueue)
     return FT_OK;
 }
 
-unsigned int FT_ResetDevice(unsigned int ftHandle)
+unsigned int FT_ResetDevice(void *ftHandle)
 {
     struct device *d = acquire(ftHandle);
     if (d == NULL)
@@ -216,7 +217,7 @@ unsigned int FT_ResetDevice(unsigned int ftHandle)
 }
 
 /* TX has nothing to drop: a write reaches the receive queue at once */
-unsigned int FT_Purge(unsigned int ftHandle, unsigned char mask)
+unsigned int FT_Purge(void *ftHandle, unsigned char mask)
 {
     struct device *d = acquire(ftHandle);
     if (d == NULL)
@@ -231,7 +232,7 @@ unsigned int FT_Purge(unsigned int ftHandle, unsigned char mask)
     return FT_OK;
 }
 
-unsigned int FT_SetEventNotification(unsigned int ftHandle, unsigned int mask, void *param)
+unsigned int FT_SetEventNotification(void *ftHandle, unsigned int mask, void *param)
 {
     struct device *d = acquire(ftHandle);
     if (d == NULL)

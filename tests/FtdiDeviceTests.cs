@@ -82,6 +82,10 @@ namespace Ftdi.Tests
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, received);
             Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, handlerThread);
             device.Close();
+
+            // A failed read ends the reader's loop: no exception escapes the thread to end the
+            // process.
+            device.ReadVlaknoFunkce();
         }
 
         [Fact]
@@ -114,6 +118,16 @@ namespace Ftdi.Tests
             device.Reset();
             Assert.Equal(0, device.GetQueueStatus());
             release.Set();
+
+            // The running reader takes none of the bytes that Read waits for.
+            blocked = new Thread(() => device.Read(2, out bytes));
+            blocked.Start();
+            Assert.False(blocked.Join(200));
+            device.Write(new byte[] { 7 });
+            Thread.Sleep(200);
+            device.Write(new byte[] { 8 });
+            Assert.True(blocked.Join(5000));
+            Assert.Equal(new byte[] { 7, 8 }, bytes);
             device.Close();
         }
 
