@@ -12,7 +12,6 @@ namespace Ftdi
 
         public DataReicevedEventArgs(byte[] reicevedData)
         {
-            this.reicevedData = new byte[reicevedData.Length];
             // The stored field refers to the caller's array itself, so later changes to that array
             // are visible through the event args.
             this.reicevedData = reicevedData;
