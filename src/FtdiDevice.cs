@@ -101,7 +101,7 @@ namespace Ftdi
         private static extern STATUS FT_Close(IntPtr ftHandle);
         [DllImport("FTD2XX.dll")]
         private static extern STATUS FT_Write(IntPtr ftHandle, 
-            byte[] lpBuffer, int dwBytesToWriteout, out int lpdwBytesWritten);
+            byte[] lpBuffer, int dwBytesToWrite, out int lpdwBytesWritten);
         [DllImport("FTD2XX.dll")]
         private static extern STATUS FT_Read(IntPtr ftHandle,
             byte[] lpBuffer, int nBufferSize, out int lpBytesReturned);
