@@ -314,13 +314,12 @@ namespace Ftdi
                     {
                         // Blocks until the driver signals RXCHAR, so an idle reader uses no CPU.
                         rxEvent.WaitOne();
-                        // Re-reads the count after the wake-up. If it is still 0, a zero-length
-                        // array is read and passed to handlers.
-                        queueCount = GetQueueStatus();
                     }
 
                     // Reads exactly what is queued. For example, 5 bytes queued gives a 5-byte
-                    // array. The count is taken again under readLock, as Read may have taken bytes.
+                    // array. The count is taken again under readLock, after the wake-up and as Read
+                    // may have taken bytes. If it is 0, a zero-length array is read and passed to
+                    // handlers.
                     byte[] vstup;
                     lock (readLock)
                     {
